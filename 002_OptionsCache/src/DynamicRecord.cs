@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace OptionsCache
+{
+    /// <summary>
+    /// Utility for making a <i>POCO</i> structure whose fields can be programmatically added at runtime rather than only at compile time.
+    /// </summary>
+    public class DynamicRecord
+    {
+        /// <summary>
+        /// Indexer for querying fields by name.
+        /// </summary>
+        /// <param name="fieldName">The name of the desired field.</param>
+        /// <returns>The value of the field, as <i>INamed</i>.</returns>
+        public virtual INamedField this[string fieldName] { get { lock (_fields) return (_fields[fieldName]); } }
+
+        /// <summary>
+        /// Every access to the dictionary locks on it; subclasses touching _fields directly must do
+        /// the same.
+        /// </summary>
+        protected Dictionary<string, INamedField> _fields = new Dictionary<string, INamedField>();
+
+        /// <summary>
+        /// Removing an absent name is silently ignored.
+        /// </summary>
+        public virtual void RemoveField(string FieldName)
+        {
+            lock (_fields)
+            {
+                _fields.Remove(FieldName);
+            }
+        }
+
+        public virtual Boolean HasField(string name)
+        {
+            bool containsKey ;
+            lock ( _fields )
+            {
+                containsKey = _fields.ContainsKey(name);
+            }
+
+            return containsKey;
+        }
+
+        /// <summary>
+        /// Throws ArgumentException if a field with the same FieldName already exists, and
+        /// ArgumentNullException if FieldName is null.
+        /// </summary>
+        public virtual void AddField<T>(Synchronized<T> field)
+        {
+            lock (_fields)
+            {
+                _fields.Add(field.FieldName, field);
+            }
+        }
+
+        public virtual List<string> GetFields()
+        {
+            List<string> lisa;
+            lock (_fields)
+            {
+                // Copies the keys under the lock so the caller can enumerate the list while other
+                // threads change fields.
+                lisa = (from k in _fields.Keys select k).ToList();
+            }
+
+            return lisa;
+        }
+
+        /// <summary>
+        /// Used internally to add <i>public</i> fields of the INamed type to the collection of fields for indexed access.
+        /// </summary>
+        /// <param name="type">The type of the class to inspect.</param>
+        protected virtual void StorePublicFields(Type type)
+        {
+            // Reads only public instance fields, not properties; fields still null at this point
+            // are skipped by the as-cast below.
+            FieldInfo[] finfos = type.GetFields(BindingFlags.GetField | BindingFlags.Public | BindingFlags.Instance);
+            INamedField namedField;
+            foreach (var finfo in finfos)
+            {
+                // Must be called after the fields are initialised, typically from a subclass
+                // constructor, since it reads their current values.
+                namedField = finfo.GetValue(this) as INamedField;
+                if (namedField != null)
+                    _fields.Add(namedField.FieldName, namedField);
+            }
+
+        }
+
+    }
+}
