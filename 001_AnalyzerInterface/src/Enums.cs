@@ -168,7 +168,7 @@ namespace AnalyzerInterface
 			{
 				// Enum.Parse is case-sensitive and throws on unknown text, unlike ParseEnum, which
 				// falls back to a default.
-				id = (T)Enum.Parse(typeof(T), reader.ReadString());
+				id = (T)Enum.Parse(typeof(T), reader.ReadElementContentAsString());
 			}
 
 			public XmlSchema GetSchema()

@@ -33,6 +33,7 @@ namespace AnalyzerInterface {
 	#region Pricing model
 
 	public enum AmPmSettled {
+		Unspecified = 0,
 		AMSettled = 1,
 		PMSettled = 2
 	}

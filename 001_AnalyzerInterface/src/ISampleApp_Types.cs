@@ -141,7 +141,11 @@ namespace AnalyzerInterface {
 					FutureOption = 7,
 				StockLeap= 8,
 				IndexLeap = 9,
-				CurrOption= 10
+				CurrOption= 10,
+		Option = 11,
+		ProLegOption = 12,
+		TradeStationSpType = 13,
+		NON = 14
 	}
 
 	public enum SpreadStatus

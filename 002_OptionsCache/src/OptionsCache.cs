@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 using Microsoft.Win32;
 
 using AnalyzerInterface;
-using Queries;
+using static OptionsCache.Queries;
 
 namespace OptionsCache
 {
@@ -50,14 +50,10 @@ namespace OptionsCache
     {
         public int Compare(Instrument x, Instrument y)
         {
-            // Returns 0 whenever x has the higher strike and the same option type, so such pairs
-            // count as equal and the next line only decides the remaining cases.
-            if (x.Strike.Value > y.Strike.Value &&
-                x.OptType.Value == y.OptType.Value) 
-                    return 0;
+            // Orders by strike, then by option type; 0 only for the same strike and the same type.
             if (x.Strike.Value > y.Strike.Value) return 1;
             if (x.Strike.Value < y.Strike.Value) return -1;
-            return 0;
+            return x.OptType.Value.CompareTo(y.OptType.Value);
         }
     }
 
@@ -81,17 +77,17 @@ namespace OptionsCache
         {
             // Each flag only hides its own expiry kind; a contract that none of the checks reject
             // passes.
-            if (!this.ShowWeeklys && ins.ExpirType.Value == ExpiryType.WEEKLY) return false;
-            if (!this.ShowQuarterlys && ins.ExpirType.Value == ExpiryType.QUARTERLY) return false;
+            if (!this.ShowWeeklys && ins.ExpirType.Value == ExpiryType.Weekly) return false;
+            if (!this.ShowQuarterlys && ins.ExpirType.Value == ExpiryType.Quarterly) return false;
             // Any non-empty Deliverable marks a non-standard contract, whatever its expiry kind.
             if (!this.ShowNonStandard && !String.IsNullOrEmpty(ins.Deliverable.Value)) return false;
-            if (!this.ShowMonthlies && ins.ExpirType.Value == ExpiryType.MONTHLY) return false;
+            if (!this.ShowMonthlies && ins.ExpirType.Value == ExpiryType.Monthly) return false;
             return true;
         }
 
         static bool isoption(Instrument ins)
         {
-            return ins.Type.Value == InstrumentType.EOOF || ins.Type.Value == InstrumentType.IOOF;
+            return ins.Type.Value == InstrumentType.StockOption || ins.Type.Value == InstrumentType.IndexOption;
         }
     }
 
@@ -108,9 +104,9 @@ namespace OptionsCache
         
         private bool filter(Instrument ins)
         {
-            // Accepts only monthly contracts with a standard deliverable; WeekAhead takes no part
-            // in the test.
-            if (ins.ExpirType.Value == ExpiryType.MONTHLY && String.IsNullOrEmpty(ins.Deliverable.Value))
+            // Accepts only monthly contracts with a standard deliverable that expire after
+            // WeekAhead.
+            if (ins.ExpirType.Value == ExpiryType.Monthly && String.IsNullOrEmpty(ins.Deliverable.Value) && ins.Expiration.Value > WeekAhead)
             {
                 return true;
             }

@@ -139,10 +139,11 @@ namespace OptionsCache
             Instrument[] d = (from kvp
                               in cache
                               where isoption(kvp.Value) && kvp.Value.UnderlyingSymbol.Value == usymbol && kvp.Value.OptType.Value == otype && kvp.Value.Expiration.Value == expiration && kvp.Value.Strike.Value == strike
+                                    && String.IsNullOrEmpty(kvp.Value.Deliverable.Value) == bStandard
                               select kvp.Value).ToArray();
 
-            // When several contracts share underlying, type, expiration and strike, the first in
-            // cache order wins; bStandard does not take part in the match.
+            // When several contracts share underlying, type, expiration, strike and standardness
+            // (an empty Deliverable), the first in cache order wins.
             if (d.Length > 0)
             {
                 return d[0];
@@ -328,8 +329,8 @@ namespace OptionsCache
 
         private static bool isoption(Instrument ins)
         {
-            // Both OPT and NON types count as options throughout these queries.
-            return ins.Type.Value == InstrumentType.OPT || ins.Type.Value == InstrumentType.NON;
+            // Both Option and NON types count as options throughout these queries.
+            return ins.Type.Value == InstrumentType.Option || ins.Type.Value == InstrumentType.NON;
         }
 
         /// <summary>

@@ -97,9 +97,9 @@ namespace OptionsCache
 
         public override int GetHashCode()
         {
-            // Throws NullReferenceException when Value is null; the hash also changes whenever
-            // Value changes.
-            return Value.GetHashCode();
+            // A null Value hashes to 0; the hash also changes whenever Value changes.
+            T value = Value;
+            return value == null ? 0 : value.GetHashCode();
         }
 
     }
