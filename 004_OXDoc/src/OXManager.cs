@@ -601,10 +601,10 @@ namespace OXDoc
         /// </summary>
         private OrderAction DetermineOrderAction(Side side, int qty, string account, string symbol)
         {
-            if (side == Side.NotApplicable) throw new ArgumentException("Can't determine order action - order side is invalid");
+            if (side == Side.NoSide) throw new ArgumentException("Can't determine order action - order side is invalid");
             IEnumerable<OXDataSet.RealPositionsRow> realPositions = _dataSet.RealPositions.Where(rprow => rprow.RP_Account == account && rprow.RP_Symbol == symbol);
 
-            Side positionSide = Side.NotApplicable;
+            Side positionSide = Side.NoSide;
             int positionQuantity = 0;
 
             if (realPositions.Count() > 0)
@@ -615,7 +615,7 @@ namespace OXDoc
                 positionQuantity = Math.Abs(realPositionRow.RP_Quantity);
             }
 
-            if (positionSide == Side.NotApplicable || positionSide == Side.FlatShares)
+            if (positionSide == Side.NoSide || positionSide == Side.Flat)
             {
                 if (side == Side.Buy)
                 {
@@ -663,7 +663,7 @@ namespace OXDoc
                 }
             }
 
-            // Any side other than Buy or Sell, such as SellShort, reaches here and throws.
+            // Any side other than Buy or Sell, such as Short, reaches here and throws.
             throw new Exception("Unable to determine order action");
         }
 
@@ -851,7 +851,7 @@ namespace OXDoc
                     _order.MarketData.OptionType.Value = oi.OptionType == OptionType.Call ? 0 : 1;
                     _order.MarketData.Category.Value = 3;
                     break;
-                case InstrumentType.Equity:
+                case InstrumentType.Stock:
                     _order.MarketData.Category.Value = 2;
                     break;
             }
@@ -894,7 +894,7 @@ namespace OXDoc
                     _order.Symbol.Value = leg.Symbol;
                     switch (leg.Instrument)
                     {
-                        case InstrumentType.Equity:
+                        case InstrumentType.Stock:
                             _order.MarketData.Category.Value = 2;
                             break;
                         case InstrumentType.Option:
@@ -915,7 +915,7 @@ namespace OXDoc
                     orderLeg.OrderAction.Value = GetOrderAction(leg.Side);
                     switch (leg.Instrument)
                     {
-                        case InstrumentType.Equity:
+                        case InstrumentType.Stock:
                             break;
                         case InstrumentType.Option:
                             orderLeg.ExpirationDate.Value = leg.ExpirationDate.ToOADate();
@@ -941,9 +941,9 @@ namespace OXDoc
             switch (side)
             {
                 case Side.Buy: return OrderAction.Open;
-                case Side.SellShort: return OrderAction.SellOpen;
+                case Side.Short: return OrderAction.SellOpen;
                 case Side.Sell: return OrderAction.Close;
-                case Side.BuyToCover: return OrderAction.BuyToClose;
+                case Side.Cover: return OrderAction.BuyToClose;
             }
             return OrderAction.Open;
         }
@@ -1068,7 +1068,7 @@ namespace OXDoc
             // zero stays 0.
             row.RP_PercentChange = Math.Abs(pos.PercentChange - 0.0) > double.Epsilon ? pos.PercentChange / 100.0 : 0.0;
             // Quantity is truncated to int and keeps its sign. Through GetSide, 5 gives Long, 0
-            // FlatShares and -3 Short.
+            // Flat and -3 Short.
             row.RP_Quantity = (int) pos.Quantity;
             row.RP_OpenPL = pos.OpenPL.Value;
             row.RP_SIDE = GetSide(row.RP_Quantity);
@@ -1088,7 +1088,7 @@ namespace OXDoc
             OptionsCache.Instrument instrument = _outSideDataSet.Instruments.BySymbol(row.RP_Symbol);
             if (instrument != null)
             {
-                if (instrument.Type.Value != InstrumentType.Equity)
+                if (instrument.Type.Value != InstrumentType.Stock)
                 {
                     row.RP_OTYPE = instrument.OptType.Value;
                     row.RP_EXPIRATION = instrument.Expiration.Value;
@@ -1101,8 +1101,8 @@ namespace OXDoc
                 }
                 else
                 {
-                    row.RP_OTYPE = OptionType.None;
-                    row.RP_InstrumentType = (int) InstrumentType.Equity;
+                    row.RP_OTYPE = OptionType.NoType;
+                    row.RP_InstrumentType = (int) InstrumentType.Stock;
                     row.RP_Symbol = instrument.Symbol.Value;
                     row.RP_USYMBOL = instrument.Symbol.Value;
                 }
@@ -1166,7 +1166,7 @@ namespace OXDoc
             }
             else if (qty == 0)
             {
-                return Side.FlatShares;
+                return Side.Flat;
             }
             else
             {
@@ -1340,7 +1340,7 @@ namespace OXDoc
                     case 1: //NON-COLLECTIBLE PRODUCT
                         break;
                     case 2:
-                        row.Category = (int)InstrumentType.Equity;
+                        row.Category = (int)InstrumentType.Stock;
                         break;
                     case 3: //OPTION PRODUCT
                     case 8: //OPTION ON FUTURE

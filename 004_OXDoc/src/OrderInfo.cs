@@ -90,13 +90,18 @@ namespace OXDoc
                 {
                     switch (Side)
                     {
-                        case Side.BuyToCover: return "Cover";
-                        case Side.SellShort: return "Short";
-                        case Side.SellToClose: return "Sell";
+                        case Side.Cover: return "Cover";
+                        case Side.Short: return "Short";
+                        case Side.Sell: return "Sell";
                         case Side.Buy: return "Buy";
                         // Sides not listed give an empty action, which never selects the bid.
                         default: return "";
                     }
+                }
+                set
+                {
+                    Side = Enums.ParseEnum(value, Side.NoSide);
+                    RaisePropertyChanged("Action");
                 }
             }
             public ISynchronizeInvoke Synchronize { get; set; }
@@ -343,6 +348,10 @@ namespace OXDoc
             }
         }
 
+        public int UnderlyingMoveImageIndex { get; set; }
+
+        public double UnderlyingMoveRequired { get; set; }
+
         public double MaxReward { get; set; }
 
         public double MaxRisk { get; set; }
@@ -500,8 +509,8 @@ namespace OXDoc
             {
                 if (leg.IsOption)
                     return;
-                // Buy becomes BuyToCover, and every other side becomes SellToClose.
-                leg.Side = leg.Side == Side.Buy ? Side.BuyToCover : Side.SellToClose;
+                // Buy becomes Cover, and every other side becomes Sell.
+                leg.Side = leg.Side == Side.Buy ? Side.Cover : Side.Sell;
             }
             IsClosing = true;
             Name = _name;
@@ -532,8 +541,8 @@ namespace OXDoc
             IsClosing = true;
             foreach(OrderLeg leg in Legs)
             {
-                // Buy becomes SellToClose, and every other side becomes BuyToCover.
-                leg.Side = leg.Side == Side.Buy ? Side.SellToClose : Side.BuyToCover;
+                // Buy becomes Sell, and every other side becomes Cover.
+                leg.Side = leg.Side == Side.Buy ? Side.Sell : Side.Cover;
             }
             // With the leg sides reversed, the spread price changes sign. For example, a limit of
             // 1.25 becomes -1.25, and a stop of -0.50 becomes 0.50. Single-leg prices are left
