@@ -50,10 +50,12 @@ namespace TradeStation.Domain.OX.Managed
         }
 
         /// <summary>
-        /// Starts over with an empty platform; models made earlier keep what they were given.
+        /// Starts over with an empty platform; models made earlier keep what they were given but
+        /// get no more events.
         /// </summary>
         public static void Clear()
         {
+            lock (Models) Models.Clear();
             var assetTypes = (AssetType[])Enum.GetValues(typeof(AssetType));
             Accounts = new CollectionProperty<SimpleClassProperty<AccountInfo>>();
             Routes = assetTypes.ToDictionary(t => t, t => new CollectionProperty<SimpleClassProperty<string>>());

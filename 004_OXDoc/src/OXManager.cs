@@ -1268,13 +1268,13 @@ namespace OXDoc
         }
 
         /// <summary>
-        /// Rejects categories 0, 12 and 254; every other code is accepted.
+        /// Rejects categories 1, 12 and 254; every other code is accepted.
         /// </summary>
         private static bool IsCategorySupported(int category)
         {
             switch (category)
             {
-                case 0: // NON-COLLECTIBLE PRODUCT
+                case 1: // NON-COLLECTIBLE PRODUCT
                 case 12: // Forex Rolling Spot/Forward
                     return false;
             }
