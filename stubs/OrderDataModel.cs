@@ -96,7 +96,7 @@ namespace TradeStation.Domain.OX.Managed
         /// </summary>
         public static void RaiseReset()
         {
-            foreach (var model in Models.ToList()) model.OnReset();
+            foreach (var model in LiveModels()) model.OnReset();
         }
 
         /// <summary>
@@ -104,7 +104,12 @@ namespace TradeStation.Domain.OX.Managed
         /// </summary>
         public static void RaiseAliasChanged(bool show)
         {
-            foreach (var model in Models.ToList()) model.OnAliasChanged(show);
+            foreach (var model in LiveModels()) model.OnAliasChanged(show);
+        }
+
+        private static List<OrderDataModel> LiveModels()
+        {
+            lock (Models) return Models.ToList();
         }
 
         internal static void Register(OrderDataModel model, bool add)
