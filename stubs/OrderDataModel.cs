@@ -100,10 +100,12 @@ namespace TradeStation.Domain.OX.Managed
         }
 
         /// <summary>
-        /// The user changed the show-alias setting: every model raises AliasChanged.
+        /// The user changed the show-alias setting: every account takes it, then every model
+        /// raises AliasChanged.
         /// </summary>
         public static void RaiseAliasChanged(bool show)
         {
+            foreach (var account in Accounts.Value) account.Value.CanShowAlias.Value = show;
             foreach (var model in LiveModels()) model.OnAliasChanged(show);
         }
 
@@ -215,7 +217,8 @@ namespace TradeStation.Domain.OX.Managed
         }
 
         /// <summary>
-        /// Books a copy of the working order under a new order id.
+        /// Books a copy of the working order under a new order id; the working order then goes
+        /// back to the state of a new order.
         /// </summary>
         public bool SendOrder(out string error)
         {
@@ -238,6 +241,8 @@ namespace TradeStation.Domain.OX.Managed
             booked.EntertedTime.Value = DateTime.UtcNow.ToOADate();
             booked.DisplayOrderAction.Value = DisplayAction(booked.OrderAction.Value);
             Platform.Orders.Add(id, booked);
+            ((ICopyable)_working).Clear();
+            _working.Legs.Clear();
             return true;
         }
 
@@ -274,11 +279,14 @@ namespace TradeStation.Domain.OX.Managed
         }
 
         /// <summary>
-        /// Copies the fields the sparse order sets onto the booked order with its id.
+        /// Copies the fields the sparse order sets onto the booked order with its id; a new
+        /// quantity leaves what is not filled of it.
         /// </summary>
         public void ReplaceOrder(Order order)
         {
-            ((ICopyable)Platform.Orders.Value[order.OrderID.Value]).CopyFrom(order);
+            var booked = Platform.Orders.Value[order.OrderID.Value];
+            ((ICopyable)booked).CopyFrom(order);
+            if (order.Quantity.HasValue) booked.QuantityLeft.Value = booked.Quantity.Value - booked.FilledQty.Value;
         }
 
         public bool CanReplaceOrder(string orderId)

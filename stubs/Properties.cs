@@ -8,11 +8,12 @@ using System.Reflection;
 namespace TradeStation.Domain.OX.Managed
 {
     /// <summary>
-    /// Takes the values another object of the same type has set.
+    /// Takes the values another object of the same type has set, or goes back to those of a new one.
     /// </summary>
     internal interface ICopyable
     {
         void CopyFrom(object source);
+        void Clear();
     }
 
     /// <summary>
@@ -74,6 +75,15 @@ namespace TradeStation.Domain.OX.Managed
             var price = other.Value as Price;
             if (price == null) Value = other.Value;
             else if (price.HasValue) Value = (T)(object)new Price { Value = price.Value };
+        }
+
+        /// <summary>
+        /// Unsets the value; a price property keeps an unset price, as a new record's does.
+        /// </summary>
+        void ICopyable.Clear()
+        {
+            if (_value is Price) Value = (T)(object)new Price();
+            else Reset();
         }
     }
 
@@ -155,6 +165,18 @@ namespace TradeStation.Domain.OX.Managed
             {
                 var to = property.GetValue(this) as ICopyable;
                 if (to != null) to.CopyFrom(property.GetValue(source));
+            }
+        }
+
+        /// <summary>
+        /// Goes back to the values of a new record, nested records included.
+        /// </summary>
+        void ICopyable.Clear()
+        {
+            foreach (PropertyInfo property in GetType().GetProperties())
+            {
+                var value = property.GetValue(this) as ICopyable;
+                if (value != null) value.Clear();
             }
         }
     }

@@ -135,8 +135,9 @@ namespace Tests
             Assert.False(cache.Remove("ABC C100"));
             Assert.Null(cache.BySymbol("ABC C100"));
             Assert.Equal("Strike", call["Strike"].FieldName);
+            call.Description.Value = "first";
 
-            // Description and Deliverable stay null: saving must not fail on them.
+            // Deliverable stays null: saving must not fail on it.
             var file = Path.GetTempFileName();
             try
             {
@@ -151,7 +152,11 @@ namespace Tests
                 Assert.Equal(Jan, back.Expiration.Value);
                 Assert.Equal(InstrumentType.Option, back.Type.Value);
                 Assert.Equal(AmPmSettled.Unspecified, back.AmPmSettle.Value);
-                Assert.Null(back.Description.Value);
+                Assert.Null(back.Deliverable.Value);
+                Assert.Same(back.Strike, back["Strike"]);
+                Assert.Equal(100.0, back["Strike"].ValueAsObject);
+                Assert.Equal("first", back["Description"].ValueAsObject);
+                Assert.Equal("XYZ", back["USymbol"].ValueAsObject);
 
                 var dataSet = new InstrumentsDataSet { Instruments = cache };
                 dataSet.History.Add(History("XYZ", 0, 10.5));

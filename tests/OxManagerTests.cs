@@ -131,19 +131,30 @@ namespace Tests
             Assert.False(manager.SendOrder(out error));
             Assert.Contains("ACC9", error);
 
-            var spread = Send(manager, Spread(Leg("XYZ C100", Side.Buy, 1), Leg("XYZ C110", Side.Sell, 2)));
-            Assert.Equal(new[] { "XYZ C100", "XYZ C110" }, new[] { spread.Symbol.Value }.Concat(spread.Legs.Select(l => l.Symbol.Value)));
-            Assert.Equal(new[] { 1, 2 }, new[] { spread.Quantity.Value, spread.Legs.Single().Quantity.Value });
-            Assert.Equal(OrderAction.Close, spread.Legs.Single().OrderAction.Value);
+            var ticket = Spread(Leg("XYZ C100", Side.Buy, 1), Leg("XYZ C110", Side.Sell, 2));
+            ticket.ShortDescription = "BOT 1 XYZ spread";
+            manager.InitOrder(ticket);
 
             // Refused tickets leave the order built last untouched.
             Assert.Throws<ArgumentException>(() => manager.InitOrder(Stock("", Side.Buy, 1)));
             var five = Spread(Enumerable.Range(0, 5).Select(i => Leg("XYZ C" + i, Side.Buy, 1)).ToArray());
             Assert.Throws<ArgumentException>(() => manager.InitOrder(five));
             Assert.True(manager.SendOrder(out error), error);
-            var again = Platform.Orders.Value.Values.Last();
-            Assert.Equal("XYZ C110", again.Legs.Single().Symbol.Value);
-            Assert.Equal(-0.5, again.LimitPrice.Value.Value);
+            var spread = Platform.Orders.Value.Values.Last();
+            Assert.Equal(new[] { "XYZ C100", "XYZ C110" }, new[] { spread.Symbol.Value }.Concat(spread.Legs.Select(l => l.Symbol.Value)));
+            Assert.Equal(new[] { 1, 2 }, new[] { spread.Quantity.Value, spread.Legs.Single().Quantity.Value });
+            Assert.Equal(OrderAction.Close, spread.Legs.Single().OrderAction.Value);
+            Assert.Equal(-0.5, spread.LimitPrice.Value.Value);
+            Assert.Equal(new[] { "Smart MultiLeg", "BOT 1 XYZ spread" }, new[] { spread.Route.Value, spread.MultiLegOrderName.Value });
+
+            // Each order is built on a clean working order, not on the one sent before.
+            var single = Send(manager, Stock("ACC2", Side.Buy, 1));
+            Assert.False(single.Route.HasValue || single.MultiLegOrderName.HasValue || single.ExpirationDate.HasValue || single.Legs.Any());
+            Assert.True(Row(manager, single.OrderID).IsSpreadNameNull());
+            Assert.True(Row(manager, single.OrderID).IsExpirationDateNull());
+            var covered = Send(manager, Spread(Leg("XYZ", Side.Buy, 100, InstrumentType.Stock), Leg("XYZ C110", Side.Sell, 1)));
+            Assert.False(covered.ExpirationDate.HasValue);
+            Assert.True(manager.DataSet.Order_Legs.First(l => l.OrderID == covered.OrderID.Value && l.Symbol == "XYZ").IsExpirationDateNull());
 
             Platform.MarketOpen = false;
             Assert.True(manager.IsOrderForNextSesson());
@@ -170,9 +181,12 @@ namespace Tests
             manager.CancelAllOrderForSymbol("ABC", false);
             Assert.Equal("Cancelled", Row(manager, "W1").Status);
 
-            Book("W4", "XYZ", 2, "Day").LimitPrice.Value.Value = 10;
+            var w4 = Book("W4", "XYZ", 2, "Day");
+            w4.LimitPrice.Value.Value = 10;
+            w4.FilledQty.Value = 2;
             manager.ReplaceOrder("W4", null, 20, 11.5, null);
             Assert.Equal(20, Row(manager, "W4").Quantity);
+            Assert.Equal(18, Row(manager, "W4").QuantityLeft);
             Assert.Equal(11.5, Row(manager, "W4").LimitPrice);
             Assert.Equal("Day", Row(manager, "W4").Duration);
             Assert.Contains("20 XYZ", manager.GetOrderString("W4"));
@@ -260,6 +274,7 @@ namespace Tests
             Assert.Equal(1, aliasChanges);
             Assert.All(manager.DataSet.Accounts, a => Assert.True(a.AC_ShowAlias));
             Assert.All(accounts, a => Assert.True(a.ShowAlias));
+            Assert.All(manager.Accounts, a => Assert.True(a.ShowAlias));
             Assert.Equal("Main", manager.DataSet.RealPositions.Single().RP_AccountAlias);
         }
     }

@@ -74,7 +74,7 @@ namespace OptionsCache
         /// Used internally to add <i>public</i> fields of the INamed type to the collection of fields for indexed access.
         /// </summary>
         /// <param name="type">The type of the class to inspect.</param>
-        protected virtual void StorePublicFields(Type type)
+        protected internal virtual void StorePublicFields(Type type)
         {
             // Reads only public instance fields, not properties; fields still null at this point
             // are skipped by the as-cast below.
@@ -82,11 +82,12 @@ namespace OptionsCache
             INamedField namedField;
             foreach (var finfo in finfos)
             {
-                // Must be called after the fields are initialised, typically from a subclass
-                // constructor, since it reads their current values.
+                // Reads the fields' current values, so it must run after they are set, from a
+                // subclass constructor and again after a deserializer has replaced them; an entry
+                // of the same name is replaced.
                 namedField = finfo.GetValue(this) as INamedField;
                 if (namedField != null)
-                    _fields.Add(namedField.FieldName, namedField);
+                    lock (_fields) _fields[namedField.FieldName] = namedField;
             }
 
         }

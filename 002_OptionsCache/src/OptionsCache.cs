@@ -211,7 +211,9 @@ namespace OptionsCache
             foreach (var kv in instrs)
             {
                 // Re-adding goes through Add, so entries are keyed by each instrument's own
-                // Symbol, not the key stored in the file.
+                // Symbol, not the key stored in the file; the serializer replaced the public
+                // fields, so they are registered again for access by name.
+                kv.Value.StorePublicFields(typeof(Instrument));
                 this.Add(kv.Value);
             }
         }
