@@ -58,6 +58,11 @@ namespace Tests
             Assert.Equal(Side.Sell, back.A.Id);
             Assert.Equal(ChartTypeId.Vega, back.B.Id);
             Assert.Equal("tail", back.C);
+
+            // An empty wrapper element keeps the default value and the members after it are read.
+            back = (EnumHolder)serializer.Deserialize(new StringReader("<EnumHolder><A /><B>Vega</B><C>tail</C></EnumHolder>"));
+            Assert.Equal(default(Side), back.A.Id);
+            Assert.Equal(new object[] { ChartTypeId.Vega, "tail" }, new object[] { back.B.Id, back.C });
         }
     }
 

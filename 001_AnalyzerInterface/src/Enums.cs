@@ -167,8 +167,9 @@ namespace AnalyzerInterface
 			public void ReadXml(XmlReader reader)
 			{
 				// Enum.Parse is case-sensitive and throws on unknown text, unlike ParseEnum, which
-				// falls back to a default.
-				id = (T)Enum.Parse(typeof(T), reader.ReadElementContentAsString());
+				// falls back to a default. An empty element leaves the value as it is.
+				string text = reader.ReadElementContentAsString();
+				if (text.Length > 0) id = (T)Enum.Parse(typeof(T), text);
 			}
 
 			public XmlSchema GetSchema()
