@@ -114,6 +114,10 @@ namespace Tests
             var fresh = new Synchronized<string>("Name");
             Assert.True(fresh.Empty);
             Assert.Equal(String.Empty, fresh.ToString());
+            // A field keeps its place in a hashed set when its value is set later.
+            var set = new HashSet<Synchronized<string>> { fresh };
+            fresh.Value = "XYZ";
+            Assert.Contains(fresh, set);
 
             var record = new DynamicRecord();
             record.AddField(field);
@@ -219,6 +223,17 @@ namespace Tests
                 restored.RestoreXml(file);
                 Assert.Equal(new[] { 10.0, 12 }, restored.GetHistory("XYZ"));
                 Assert.Empty(restored.GetHistory("OLD"));
+
+                // Saving waits for a writer that holds the cache, then writes what it added.
+                var saving = new System.Threading.Thread(() => history.SaveXml(file));
+                lock (history)
+                {
+                    saving.Start();
+                    Assert.False(saving.Join(300));
+                    history.Add(History("XYZ", 3, 13));
+                }
+                saving.Join();
+                Assert.Equal(new[] { 10.0, 12, 13 }, XmlSerializationHelper.Load<HistoryCache>(file).GetHistory("XYZ"));
             }
             finally
             {

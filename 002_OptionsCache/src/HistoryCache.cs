@@ -49,7 +49,7 @@ namespace OptionsCache
 
         public void SaveXml(string file)
         {            
-            XmlSerializationHelper.Save(this, file);
+            lock (this) XmlSerializationHelper.Save(this, file);
         }
 
         public void RestoreXml(string file)

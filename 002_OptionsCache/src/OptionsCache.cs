@@ -489,8 +489,9 @@ namespace OptionsCache
             // Goes through InstrumentsCache.Add, so a symbol already present keeps its existing
             // instrument and the incoming one is dropped.
             foreach (var pair in other.Instruments) { this.Instruments.Add(pair.Value); }
-            // History entries are appended as they come, with no check for duplicates.
-            this.History.AddRange(other.History);
+            // History entries are appended as they come, with no check for duplicates, under the
+            // history's own lock.
+            lock (this.History) this.History.AddRange(other.History);
         }
     }
     #endregion

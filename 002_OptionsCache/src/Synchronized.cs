@@ -97,9 +97,9 @@ namespace OptionsCache
 
         public override int GetHashCode()
         {
-            // A null Value hashes to 0; the hash also changes whenever Value changes.
-            T value = Value;
-            return value == null ? 0 : value.GetHashCode();
+            // Equals compares references, so the hash is the instance's own and stays the same
+            // whatever Value holds.
+            return base.GetHashCode();
         }
 
     }
