@@ -81,6 +81,13 @@ namespace Tests
             order.StopDataUpdate();
             calculator.UpdateQuote("XYZ C100", 2, 3, 2.5);
             Assert.Equal(new[] { 0.0, 0, 0, 0 }, new[] { order.Bid, order.Ask, order.Mid, order.Last });
+
+            // A ticket with no legs yet takes its limit from the ask.
+            calculator = new MarketDataSpreadCalculator(7, new Dictionary<string, int> { { "XYZ C100", -1 } });
+            var empty = new OrderInfo { DataCalculator = calculator, DelayInitLimitPrice = true };
+            empty.SpreadId = 7;
+            calculator.UpdateQuote("XYZ C100", 1.0, 1.2, 1.1);
+            Assert.Equal(1.2, empty.LimitPrice);
         }
 
         [Fact]
@@ -149,6 +156,12 @@ namespace Tests
             option.MakeOpposite();
             Assert.False(option.IsClosing);
             Assert.Equal(Side.Buy, ((OrderInfo.OrderLeg)option.Legs[0]).Side);
+
+            var unnamed = new OrderInfo();
+            unnamed.Legs.Add(Leg("XYZ", Side.Buy, 100, InstrumentType.Stock));
+            unnamed.MakeClosing();
+            Assert.Null(unnamed.Name);
+            Assert.Equal(Side.Sell, ((OrderInfo.OrderLeg)unnamed.Legs[0]).Side);
         }
     }
 }

@@ -110,6 +110,10 @@ namespace Tests
             Assert.Equal("", manager.LastMessage.Value);
             Platform.Routes[AssetType.Equity].Value.Add(new SimpleClassProperty<string>("Route", "ARCA"));
             Assert.Equal(new[] { "Smart Equity", "ARCA" }, equityRoutes);
+
+            // An account entry without a value is skipped.
+            Platform.Accounts.Value.Add(new SimpleClassProperty<AccountInfo>());
+            Assert.Equal(2, new OxManager(new InstrumentsDataSet()).DataSet.Accounts.Rows.Count);
         }
 
         [Fact]
@@ -123,6 +127,9 @@ namespace Tests
                          new object[] { row.Symbol, row.Side, row.Quantity, row.LimitPrice, row.Status, row.AccountAlias, row.Category });
             Assert.Equal(OrderAction.Open, Send(manager, Stock("ACC2", Side.Buy, 5)).OrderAction.Value);
             Assert.Equal(OrderAction.SellOpen, Send(manager, Stock("ACC2", Side.Sell, 5)).OrderAction.Value);
+            var noLegs = Stock("ACC2", Side.Buy, 3);
+            noLegs.Legs = null;
+            Assert.Equal(3, Send(manager, noLegs).Quantity.Value);
             Assert.ThrowsAny<Exception>(() => manager.InitOrder(Stock("ACC1", Side.Sell, 150)));
 
             string error;
@@ -172,7 +179,7 @@ namespace Tests
             Assert.Equal("Cancelled", Row(manager, "W2").Status);
             Assert.Equal(0, Row(manager, "W2").QuantityLeft);
             Assert.False(OxManager.CanCancel(Row(manager, "W2")));
-            manager.CancelOrder("unknown");
+            Assert.Throws<KeyNotFoundException>(() => manager.CancelOrder("unknown"));
 
             manager.CancelAllOrderForSymbol("ABC", true);
             Assert.Equal(new[] { "Queued", "Cancelled", "Cancelled" }, new[] { "W1", "W2", "W3" }.Select(id => Row(manager, id).Status));
@@ -250,6 +257,10 @@ namespace Tests
             manager.MaintainRealPositionsInstrumentsData();
             Assert.Equal(new object[] { 100.0, Jan, OptionType.Call, "XYZ", (int)InstrumentType.Option },
                          new object[] { optionRow.RP_STRIKE, optionRow.RP_EXPIRATION, optionRow.RP_OTYPE, optionRow.RP_USYMBOL, optionRow.RP_InstrumentType });
+
+            // A closed position's row goes; the others stay as they were.
+            Platform.Positions.Remove("ACC1|XYZ C100");
+            Assert.Same(row, manager.DataSet.RealPositions.Single());
         }
 
         [Fact]

@@ -545,7 +545,7 @@ namespace OXDoc
             if (_accounts != null)
             {
                 _accounts.Value.ListChanged += AccountListChanged;
-                foreach (SimpleClassProperty<AccountInfo> account in _accounts.Value)
+                foreach (SimpleClassProperty<AccountInfo> account in _accounts.Value.Where(account => account.HasValue))
                 {
                     InsertAccount(account);
                 }
@@ -674,7 +674,7 @@ namespace OXDoc
         private static void ValidateOrderInfo(ISpreadInfo oi)
         {
             if (oi.Account.Length == 0) throw new ArgumentException(string.Format("Invalid or missing Account. {0}", oi.Account));
-            if (oi.Legs.Count > 4) throw new ArgumentException(string.Format("Can not trade spreads with more than 4 legs."));
+            if (oi.Legs != null && oi.Legs.Count > 4) throw new ArgumentException(string.Format("Can not trade spreads with more than 4 legs."));
         }
 
         public void InitOrder(OrderInfo oi)
@@ -737,7 +737,7 @@ namespace OXDoc
         }
 
         /// <summary>
-        /// Any failure is swallowed, so callers get no sign that the cancel failed.
+        /// Exceptions from the model reach the caller, so a failed cancel is not taken for done.
         /// </summary>
         public void CancelOrder(string orderId)
         {
@@ -748,7 +748,7 @@ namespace OXDoc
             }
             catch (Exception)
             {
-                return;
+                throw;
             }
         }
 
@@ -762,7 +762,7 @@ namespace OXDoc
             }
             catch (Exception)
             {
-                return;
+                throw;
             }
         }
 
@@ -950,6 +950,8 @@ namespace OXDoc
 
         public void LoadRealPositions()
         {
+            // Detached from the old collection first, so a reload leaves one handler.
+            if (_positions != null) _positions.PropertyChanged -= PositionListPropertyChanged;
             _dataModel.GetPositions(out _positions);
             _positions.PropertyChanged += PositionListPropertyChanged;
 
@@ -975,6 +977,9 @@ namespace OXDoc
             try
             {
                 _dataSet.RealPositions.BeginLoadData();
+                // Rows of positions that are gone are removed; the others are inserted or updated.
+                foreach (var row in _dataSet.RealPositions.Where(r => !_positions.Value.Values.Any(p => p.Symbol.Value == r.RP_Symbol && p.Account.Value == r.RP_Account)).ToList())
+                    _dataSet.RealPositions.Rows.Remove(row);
                 InsertOrUpdatePositions(_positions);
             }
             finally
@@ -1193,6 +1198,8 @@ namespace OXDoc
 
         private void GetOrders()
         {
+            // Detached from the old collection first, so a reset leaves one handler.
+            if (_orders != null) _orders.OnAddNew -= _orders_OnAddNew;
             _dataModel.GetOrders(ref _orders);
             _orders.OnAddNew += _orders_OnAddNew;
             InsertOrUpdateOrders(_orders);

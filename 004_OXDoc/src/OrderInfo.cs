@@ -313,10 +313,10 @@ namespace OXDoc
             {
                 // The first space-separated word is always replaced by "Open" or "Close" from
                 // IsClosing. For example, "Open Buy 1 XYZ" on a closing order becomes "Close Buy 1
-                // XYZ". A value starting with a space has an empty first word and is kept as
-                // given.
+                // XYZ". A value starting with a space has an empty first word, and null has no
+                // word; both are kept as given.
                 string name = value;
-                var arr = value.Split(' ');
+                var arr = (value ?? String.Empty).Split(' ');
                 if (arr.Length > 0 && !String.IsNullOrWhiteSpace(arr[0]))
                 {
                     arr[0] = IsClosing ? "Close" : "Open";
@@ -356,7 +356,17 @@ namespace OXDoc
 
         public double MaxRisk { get; set; }
 
-        public BindingList<ILegInfo> Legs { get { return _legs; } set { _legs = value; } }
+        public BindingList<ILegInfo> Legs
+        {
+            get { return _legs; }
+            set
+            {
+                // The IsSingleLeg change follows the new list.
+                if (_legs != null) _legs.ListChanged -= LegsListChanged;
+                _legs = value;
+                if (_legs != null) _legs.ListChanged += LegsListChanged;
+            }
+        }
 
         public ISynchronizeInvoke Synchronize { get; set; }
 
@@ -370,9 +380,10 @@ namespace OXDoc
             get { return _dataCalculator; }
             set
             {    
-                // The field is stored before the null check, so null clears it. Removing before
-                // adding keeps a repeated assignment of the same calculator from subscribing
-                // twice.
+                // The previous calculator is unsubscribed, and the field is stored before the
+                // null check, so null clears it. Removing before adding keeps a repeated
+                // assignment of the same calculator from subscribing twice.
+                if (_dataCalculator != null) _dataCalculator.SpreadTick -= OnDataCalculatorSpreadTick;
                 _dataCalculator = value;
                 if (_dataCalculator == null) return;
                 _dataCalculator.SpreadTick -= OnDataCalculatorSpreadTick;
@@ -492,8 +503,8 @@ namespace OXDoc
             get
             {
                 // Only a single leg whose Action is "Short" or "Sell" prices off the bid.
-                // Multi-leg orders never do.
-                var uses = IsSingleLeg && (Legs[0].Action == "Short" || Legs[0].Action == "Sell");
+                // Multi-leg orders and orders with no legs yet never do.
+                var uses = Legs.Count == 1 && (Legs[0].Action == "Short" || Legs[0].Action == "Sell");
                 return uses;
             }
         }
