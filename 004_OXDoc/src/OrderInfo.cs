@@ -380,13 +380,12 @@ namespace OXDoc
             get { return _dataCalculator; }
             set
             {    
-                // The previous calculator is unsubscribed, and the field is stored before the
-                // null check, so null clears it. Removing before adding keeps a repeated
-                // assignment of the same calculator from subscribing twice.
+                // The previous calculator, the same one included, is unsubscribed first, so a
+                // repeated assignment does not subscribe twice. The field is stored before the
+                // null check, so null clears it.
                 if (_dataCalculator != null) _dataCalculator.SpreadTick -= OnDataCalculatorSpreadTick;
                 _dataCalculator = value;
                 if (_dataCalculator == null) return;
-                _dataCalculator.SpreadTick -= OnDataCalculatorSpreadTick;
                 _dataCalculator.SpreadTick += OnDataCalculatorSpreadTick;
             }
         }
