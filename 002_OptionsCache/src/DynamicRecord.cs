@@ -36,13 +36,10 @@ namespace OptionsCache
 
         public virtual Boolean HasField(string name)
         {
-            bool containsKey ;
             lock ( _fields )
             {
-                containsKey = _fields.ContainsKey(name);
+                return _fields.ContainsKey(name);
             }
-
-            return containsKey;
         }
 
         /// <summary>
@@ -59,15 +56,12 @@ namespace OptionsCache
 
         public virtual List<string> GetFields()
         {
-            List<string> lisa;
             lock (_fields)
             {
                 // Copies the keys under the lock so the caller can enumerate the list while other
                 // threads change fields.
-                lisa = (from k in _fields.Keys select k).ToList();
+                return (from k in _fields.Keys select k).ToList();
             }
-
-            return lisa;
         }
 
         /// <summary>

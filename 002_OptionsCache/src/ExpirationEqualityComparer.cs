@@ -32,7 +32,7 @@ namespace OptionsCache
             if (Object.ReferenceEquals(r, null)) return 0;
 
             // Get hash code for the Expiration field.
-            return r.Expiration.Value.GetHashCode(); ;
+            return r.Expiration.Value.GetHashCode();
         }
     }
 }

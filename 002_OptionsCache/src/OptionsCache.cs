@@ -21,7 +21,7 @@ namespace OptionsCache
         /// XOR of the two part hashes stays consistent with Equals, which needs both strike and
         /// type to match.
         /// </summary>
-        public int GetHashCode(Instrument r) { int h = sc.GetHashCode(r) ^ tc.GetHashCode(r); return h; }
+        public int GetHashCode(Instrument r) { return sc.GetHashCode(r) ^ tc.GetHashCode(r); }
     }
 
     public class ExpirationStrikeTypeEqualityComparer : IEqualityComparer<Instrument> 
@@ -153,8 +153,7 @@ namespace OptionsCache
                     // Strikes strictly above the price start here, so a strike equal to the price
                     // is counted only on the lower side.
                     var ys = series.Where(i => i.Strike.Value > Price).Take(StrikesProximity * 2);
-                    var y = xs.Concat(ys);
-                    listing.Add(y);
+                    listing.Add(xs.Concat(ys));
                 }
             }
             return listing;
@@ -186,14 +185,12 @@ namespace OptionsCache
         {
             // TryAdd leaves an existing entry under the same symbol in place and returns false, so
             // this never overwrites.
-            var r = base.TryAdd(instr.Symbol.Value, instr);
-            return r;
+            return base.TryAdd(instr.Symbol.Value, instr);
         }
         public bool Remove(string symbol)
         {
             Instrument instr;
-            var r = base.TryRemove(symbol, out instr);
-            return r;
+            return base.TryRemove(symbol, out instr);
         }
 
         public void SaveXml(string file)
@@ -332,12 +329,11 @@ namespace OptionsCache
         public T NewRecord<T>(int id) where T: BindingTypedRecord, new()
         {
             var r = new T();
-            var d = (BindingTypedRecord) r;
-            d.Id = id;
+            r.Id = id;
            
             foreach (var c in _cols)
             {
-                d.AddField(c);
+                r.AddField(c);
             }
             return r;
         }

@@ -93,13 +93,11 @@ namespace OptionsCache
         /// <param name="strike">The strike price to filter by</param>
         public static IEnumerable<Instrument> ByStrike(InstrumentsCache cache, string usymbol, double strike)
         {
-            // The local is assigned and returned in one step; the query is still deferred.
-            IEnumerable<Instrument> ie;
             // Strike is compared with exact double equality, so a strike computed by arithmetic
             // (e.g. 47.5 from 95 / 2 works, but 0.1 + 0.2 does not equal 0.3) may match nothing.
-            return ie = from kvp in cache
-                        where isoption(kvp.Value) && kvp.Value.UnderlyingSymbol.Value == usymbol && kvp.Value.Strike.Value == strike
-                        select kvp.Value;
+            return from kvp in cache
+                   where isoption(kvp.Value) && kvp.Value.UnderlyingSymbol.Value == usymbol && kvp.Value.Strike.Value == strike
+                   select kvp.Value;
         }
 
         /// <summary>
@@ -107,11 +105,10 @@ namespace OptionsCache
         /// </summary>
         public static IEnumerable<Instrument> ByStrike(IEnumerable<Instrument> cache, string usymbol, double strike)
         {
-            IEnumerable<Instrument> ie;
-            return ie = from instrument
-                        in cache
-                        where isoption(instrument) && instrument.UnderlyingSymbol.Value == usymbol && instrument.Strike.Value == strike
-                        select instrument;
+            return from instrument
+                   in cache
+                   where isoption(instrument) && instrument.UnderlyingSymbol.Value == usymbol && instrument.Strike.Value == strike
+                   select instrument;
         }
         
 
@@ -244,7 +241,7 @@ namespace OptionsCache
                             select kvp
                        )
                     group kvp.Value by new { Expiration = kvp.Value.Expiration.Value, ContractSize = kvp.Value.ContractSize.Value, Deliverable = kvp.Value.Deliverable.Value, ExpStyle = kvp.Value.ExpirStyle.Value, ExpType = kvp.Value.ExpirType.Value } into InstrGroup
-                    select (IEnumerable<Instrument>)InstrGroup;
+                    select InstrGroup;
         }
 
    

@@ -31,7 +31,7 @@ namespace OptionsCache
             if (Object.ReferenceEquals(r, null)) return 0;
 
             // Get hash code for the Strike field.
-            return r.Strike.Value.GetHashCode(); ;
+            return r.Strike.Value.GetHashCode();
         }
     }
 }

@@ -31,7 +31,7 @@ namespace OptionsCache
             if (Object.ReferenceEquals(r, null)) return 0;
 
             // Get hash code for the OptType field.
-            return r.OptType.Value.GetHashCode(); ;
+            return r.OptType.Value.GetHashCode();
         }
     }
 }

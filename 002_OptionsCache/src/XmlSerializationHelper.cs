@@ -16,8 +16,7 @@ namespace OptionsCache
             using (TextReader reader = new StreamReader(fileName))
             using (XmlReader xmlReader = XmlReader.Create(reader, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }))
             {
-                T result = (T)serializer.Deserialize(xmlReader);
-                return result;
+                return (T)serializer.Deserialize(xmlReader);
             }
         }
 
