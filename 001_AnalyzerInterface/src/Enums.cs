@@ -181,7 +181,7 @@ namespace AnalyzerInterface
 			{
 				// If T is not an enum the cast yields null and GetDescription throws
 				// NullReferenceException.
-				return GetDescription((object) id as Enum);
+				return GetDescription(id as Enum);
 			}
 
 			public override int GetHashCode()
