@@ -97,24 +97,24 @@ namespace OXDoc
 
         public BindingList<string> SpreadDurations
         {
-            get { return BindingSpreadDuration(AssetType.MultiLeg); }
+            get { return BindingDurations(AssetType.MultiLeg); }
         }
 
         public BindingList<string> EquityDurations
         {
-            get { return BindingSpreadDuration(AssetType.Equity); }
+            get { return BindingDurations(AssetType.Equity); }
         }
 
         public BindingList<string> OptionDurations
         {
-            get { return BindingSpreadDuration(AssetType.Option); }
+            get { return BindingDurations(AssetType.Option); }
         }
 
         /// <summary>
         /// Serves durations for all three asset kinds. The list is rebuilt from the current
         /// collection on every call, skipping entries without a value.
         /// </summary>
-        private BindingList<string> BindingSpreadDuration(AssetType kind)
+        private BindingList<string> BindingDurations(AssetType kind)
         {
             BindingList<string> bindinglist = null;
             CollectionProperty<SimpleClassProperty<string>> collection = null;
@@ -1055,9 +1055,7 @@ namespace OXDoc
         /// </summary>
         private bool InstrumentLoaded(PositionInfo pos)
         {
-            OptionsCache.Instrument instrument = _outSideDataSet.Instruments.BySymbol(pos.Symbol);
-            OptionsCache.Instrument sameSymbolInstrument = _outSideDataSet.Instruments.BySymbol(pos.Symbol);
-            return instrument != null || sameSymbolInstrument != null;
+            return _outSideDataSet.Instruments.BySymbol(pos.Symbol) != null;
         }
 
         private void InsertRealPositionRow(PositionInfo pos)
@@ -1342,7 +1340,7 @@ namespace OXDoc
                 switch (order.MarketData.Category.Value)
                 {
                     case 0: //NON-SPECIFIC PRODUCTS
-                        row.Category = 4;
+                        row.Category = (int)InstrumentType.Future;
                         break;
                     case 1: //NON-COLLECTIBLE PRODUCT
                         break;
@@ -1420,9 +1418,9 @@ namespace OXDoc
             {
                 row.Underlier = order.BaseSymbol.Value;
             }
-            if (row.IsOrderTypeNull() || row.OrderType != (order.OrderType.Value).ToString())
+            if (row.IsOrderTypeNull() || row.OrderType != order.OrderType.Value.ToString())
             {
-                row.OrderType = (order.OrderType.Value).ToString();
+                row.OrderType = order.OrderType.Value.ToString();
             }
             // A row with no underlier falls back to its symbol, which also feeds the "-Spread"
             // name.

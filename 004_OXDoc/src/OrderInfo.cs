@@ -503,8 +503,7 @@ namespace OXDoc
             {
                 // Only a single leg whose Action is "Short" or "Sell" prices off the bid.
                 // Multi-leg orders and orders with no legs yet never do.
-                var uses = Legs.Count == 1 && (Legs[0].Action == "Short" || Legs[0].Action == "Sell");
-                return uses;
+                return Legs.Count == 1 && (Legs[0].Action == "Short" || Legs[0].Action == "Sell");
             }
         }
 
