@@ -18,7 +18,7 @@ namespace OXDoc
     {
         private const int MasterRowId = 0;
         private readonly OrderDataModel _dataModel;
-        private readonly IOXDataModelEvents _orderevents;
+        private readonly IOXDataModelEvents _orderEvents;
         private Order _order;
 
         private CollectionPropertyEx<Order> _orders;
@@ -213,11 +213,11 @@ namespace OXDoc
             _dataModel = new OrderDataModel(false);
             _dataModel.NeedUpdateForOptionChain(true);
             // The same model object, seen through its event interface.
-            _orderevents = _dataModel;
-            _orderevents.Reset += OrdereventsReset;
-            _orderevents.AliasChanged += OrderEventsAliasChanged;
+            _orderEvents = _dataModel;
+            _orderEvents.Reset += OrderEventsReset;
+            _orderEvents.AliasChanged += OrderEventsAliasChanged;
             _dataModel.InitOrder(out _order);
-            InitializedDataModel();
+            InitializeDataModel();
         }
 
         /// <summary>
@@ -254,7 +254,7 @@ namespace OXDoc
         /// Accounts load first because positions and orders take their alias from the Accounts
         /// table.
         /// </summary>
-        private void InitializedDataModel()
+        private void InitializeDataModel()
         {
             GetAccounts();
             GetDurations();
@@ -286,7 +286,7 @@ namespace OXDoc
         /// load mode, and legs go before their orders. The model is then reloaded, and
         /// OnResetServer fires only after the data is back.
         /// </summary>
-        private void OrdereventsReset(object sender, EventArgs e)
+        private void OrderEventsReset(object sender, EventArgs e)
         {
             try
             {
@@ -316,7 +316,7 @@ namespace OXDoc
             }
             finally { _dataSet.Orders.EndLoadData(); }
 
-            InitializedDataModel();
+            InitializeDataModel();
 
             var tempEvent = OnResetServer;
             if (tempEvent != null) tempEvent(this, new EventArgs());
